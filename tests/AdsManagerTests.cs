@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in is static, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class AdsManagerTests : IDisposable
+{
+    readonly string config = Path.Combine(AppContext.BaseDirectory, "Resources", "adConfig.txt");
+    readonly string shippedConfig;
+    readonly StringWriter log = new StringWriter();
+    readonly TextWriter console = Console.Out;
+
+    // Each test starts on an empty scene, so it hears no earlier test's manager or ads.
+    public AdsManagerTests()
+    {
+        Engine.Reset();
+        AdsManager.ExecuteOnMainThread.Clear();
+        shippedConfig = File.ReadAllText(config);
+        Console.SetOut(log);
+    }
+
+    public void Dispose()
+    {
+        Console.SetOut(console);
+        File.WriteAllText(config, shippedConfig);
+    }
+
+    int Count(string text) => log.ToString().Split('\n').Count(line => line.Contains(text));
+
+    void RunSeconds(float seconds) => Engine.RunFrames((int)(seconds / Engine.FrameTime));
+
+    void WriteConfig(string banner, string intersial)
+    {
+        var json = $$$"""{"Android":{"admob":{"banner":"{{{banner}}}","intersial":"{{{intersial}}}","rewards":"rewards-id"}},"vungleAllPlacements":["placement"]}""";
+        File.WriteAllText(config, Convert.ToBase64String(Encoding.UTF8.GetBytes(json)));
+    }
+
+    [Fact]
+    public void InitAdsShowsTheBannerAndLoadsTheOthersWithThePlacements()
+    {
+        var ads = AdsManager.Instance;
+        ads.InitAds();
+        Engine.RunFrames(2);
+
+        Assert.Equal(1, Count("BannerView shown at Bottom"));
+        Assert.True(ads.IsIntersialReady());
+        Assert.True(ads.IsRewardsVideoReady());
+        Assert.Equal(2, Count("with placements [INTERSTITIAL-0000001, REWARDED-0000002]"));
+    }
+
+    [Fact]
+    public void DisabledTypesRequestNothingAndDoNotShow()
+    {
+        var ads = AdsManager.Instance;
+        ads.InitAds(false, false, false);
+        Engine.RunFrames(2);
+
+        Assert.Equal(0, Count("[Ads]"));
+        Assert.False(ads.ShowIntersialAds());
+        Assert.False(ads.ShowRewardAds());
+    }
+
+    [Fact]
+    public void FailedBannerLoadsStopAfterEight()
+    {
+        WriteConfig(banner: "", intersial: "intersial-id");
+        var ads = AdsManager.Instance;
+        ads.InitAds();
+        RunSeconds(20);
+
+        Assert.Equal(8, Count("BannerView load"));
+        Assert.Equal(0, Count("BannerView shown"));
+        Assert.True(ads.IsIntersialReady());
+        Assert.True(ads.IsRewardsVideoReady());
+    }
+}
