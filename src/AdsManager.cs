@@ -31,6 +31,7 @@ static readonly public System.Collections.Generic.Queue<System.Action> ExecuteOn
     private bool isWaitingLoadIntersial;
     private bool isWaitingLoadBanner;
     private bool isWaitingLoadRewardsVideo;
+    private bool hasRewardedVideo;
 
     public event OnRewardAds onRewardAds;
     public event OnAdsSkipped onAdsSkipped;
@@ -322,8 +323,15 @@ static readonly public System.Collections.Generic.Queue<System.Action> ExecuteOn
     private void HandleRewardBasedVideoClosed(object sender, System.EventArgs e)
     {
         Debug.Log("HandleRewardBasedVideoClosed event received");
-        RequestRewardedVideo();
         isWaitingLoadRewardsVideo = false;
+        if (!hasRewardedVideo)
+        {
+            ExecuteOnMainThread.Enqueue(() =>
+            {
+                StartCoroutine(SkippedReward("", 0));
+            });
+        }
+        RequestRewardedVideo();
     }
 
     private void HandleRewardBasedVideoRewarded(object sender, Reward e)
@@ -339,6 +347,7 @@ static readonly public System.Collections.Generic.Queue<System.Action> ExecuteOn
         {
             StartCoroutine(GiveReward(type, amount));
         });
+        hasRewardedVideo = true;
         isWaitingLoadRewardsVideo = false;
 
     }
@@ -352,6 +361,7 @@ static readonly public System.Collections.Generic.Queue<System.Action> ExecuteOn
     private void HandleRewardBasedVideoOpened(object sender, System.EventArgs e)
     {
         Debug.Log("HandleRewardBasedVideoOpened event received");
+        hasRewardedVideo = false;
         isWaitingLoadRewardsVideo = false;
     }
 

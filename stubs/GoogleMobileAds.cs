@@ -64,7 +64,7 @@ namespace GoogleMobileAds.Api
 
         protected void Load(AdRequest request, string adUnitId)
         {
-            Debug.Log($"[Ads] {GetType().Name} load {adUnitId} with placements [{string.Join(", ", request.placements)}]");
+            Debug.Log($"[Ads] {GetType().Name}.LoadAd {adUnitId} with placements [{string.Join(", ", request.placements)}]");
             AdServer.Later(() =>
             {
                 loaded = !string.IsNullOrWhiteSpace(adUnitId);

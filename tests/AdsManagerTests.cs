@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using GoogleMobileAds.Api;
 using UnityEngine;
 using Xunit;
 
@@ -73,9 +75,84 @@ public class AdsManagerTests : IDisposable
         ads.InitAds();
         RunSeconds(20);
 
-        Assert.Equal(8, Count("BannerView load"));
+        Assert.Equal(8, Count("BannerView.LoadAd"));
         Assert.Equal(0, Count("BannerView shown"));
         Assert.True(ads.IsIntersialReady());
         Assert.True(ads.IsRewardsVideoReady());
+    }
+
+    [Fact]
+    public void InterstitialShowsOnceLoadedAndTheNextLoadsAfterClose()
+    {
+        var ads = AdsManager.Instance;
+        ads.InitAds();
+        Assert.False(ads.ShowIntersialAds());
+        Engine.RunFrames(1);
+
+        Assert.True(ads.ShowIntersialAds());
+        Engine.RunFrames(3);
+
+        Assert.Equal(1, Count("HandleOnIntersialAdClosed"));
+        Assert.Equal(2, Count("InterstitialAd.LoadAd"));
+        Assert.True(ads.IsIntersialReady());
+    }
+
+    [Fact]
+    public void FailedInterstitialLoadsGoOnAndShowStartsALoad()
+    {
+        WriteConfig(banner: "banner-id", intersial: " ");
+        var ads = AdsManager.Instance;
+        ads.InitAds();
+        Engine.RunFrames(1);
+
+        Assert.False(ads.ShowIntersialAds());
+        Assert.Equal(2, Count("InterstitialAd.LoadAd"));
+        RunSeconds(12);
+        Assert.True(Count("InterstitialAd.LoadAd") > 8);
+    }
+
+    [Fact]
+    public void RewardReachesListenersAfterTheSdkEventAndTheNextVideoLoadsOnce()
+    {
+        var ads = AdsManager.Instance;
+        var rewards = new List<string>();
+        var carried = new List<string>();
+        ads.onRewardAds += (type, amount) => rewards.Add($"{amount} {type}");
+        ads.InitAds();
+        RewardBasedVideoAd.Instance.OnAdRewarded += (sender, reward) =>
+        {
+            Assert.Empty(rewards);
+            carried.Add($"{reward.Amount} {reward.Type}");
+        };
+        Engine.RunFrames(1);
+
+        Assert.True(ads.ShowRewardAds());
+        Engine.RunFrames(4);
+        Assert.Single(carried);
+        Assert.Equal(carried, rewards);
+
+        Assert.False(ads.ShowRewardAds());
+        Assert.Equal(2, Count("RewardBasedVideoAd.LoadAd"));
+        Engine.RunFrames(1);
+        Assert.True(ads.IsRewardsVideoReady());
+    }
+
+    [Fact]
+    public void OnlyAVideoClosedBeforeItsEndIsSkipped()
+    {
+        var ads = AdsManager.Instance;
+        var heard = new List<string>();
+        ads.onRewardAds += (type, amount) => heard.Add($"reward {amount} {type}");
+        ads.onAdsSkipped += (type, amount) => heard.Add($"skip {amount} '{type}'");
+        ads.InitAds();
+        Engine.RunFrames(1);
+
+        ads.ShowRewardAds();
+        Engine.RunFrames(6);
+        RewardBasedVideoAd.Instance.UserClosesBeforeEnd = true;
+        ads.ShowRewardAds();
+        Engine.RunFrames(6);
+
+        Assert.Equal(new[] { "reward 10 coins", "skip 0 ''" }, heard);
     }
 }
