@@ -13,7 +13,7 @@ public class AdsManager : Singleton<AdsManager>
 /// Ad SDK callbacks may arrive off the Unity main thread, so handlers only enqueue work here and
 /// Update runs it, because StartCoroutine and event listeners must run on the main thread.
 /// </summary>
-static readonly public System.Collections.Generic.Queue<System.Action> ExecuteOnMainThread = new System.Collections.Generic.Queue<System.Action>();
+static readonly public System.Collections.Concurrent.ConcurrentQueue<System.Action> ExecuteOnMainThread = new System.Collections.Concurrent.ConcurrentQueue<System.Action>();
     public delegate void OnAdsSkipped(string type, double amount);
     public delegate void OnRewardAds(string type, double amount);
 
@@ -127,9 +127,10 @@ static readonly public System.Collections.Generic.Queue<System.Action> ExecuteOn
     {
         // Drains the whole queue each frame in FIFO order; actions enqueued while draining run in
         // the same loop.
-        while (ExecuteOnMainThread.Count > 0)
+        System.Action action;
+        while (ExecuteOnMainThread.TryDequeue(out action))
         {
-            ExecuteOnMainThread.Dequeue().Invoke();
+            action.Invoke();
         }
     }
     #region Banner

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using GoogleMobileAds.Api;
 using UnityEngine;
 using Xunit;
@@ -154,5 +155,24 @@ public class AdsManagerTests : IDisposable
         Engine.RunFrames(6);
 
         Assert.Equal(new[] { "reward 10 coins", "skip 0 ''" }, heard);
+    }
+
+    [Fact]
+    public void ActionsEnqueuedOffTheMainThreadAllRunInUpdate()
+    {
+        AdsManager.Instance.InitAds(false, false, false);
+        var ran = 0;
+        Action count = () => ran++;
+        var callbacks = new Thread(() =>
+        {
+            for (var i = 0; i < 5000000; i++)
+                AdsManager.ExecuteOnMainThread.Enqueue(count);
+        });
+        callbacks.Start();
+        while (callbacks.IsAlive)
+            Engine.RunFrames(1);
+        Engine.RunFrames(1);
+
+        Assert.Equal(5000000, ran);
     }
 }
